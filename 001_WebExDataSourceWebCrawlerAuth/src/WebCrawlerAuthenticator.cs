@@ -1,5 +1,5 @@
 using System.Threading;
-using Cellebrite.Logger;
+using Zalvetor.Logger;
 
 namespace WebEx.DataSource.WebCrawlerAuth
 {

@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using Cellebrite.Logger;
+using Zalvetor.Logger;
 using WebEx.DataSource.WebCrawlerSource.DataObjects;
 using WebEx.SDK.DTO;
 using WebEx.SDK.Enums;

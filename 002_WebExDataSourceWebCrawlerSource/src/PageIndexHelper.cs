@@ -2,7 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using Cellebrite.Logger;
+using Zalvetor.Logger;
 
 namespace WebEx.DataSource.WebCrawlerSource
 {

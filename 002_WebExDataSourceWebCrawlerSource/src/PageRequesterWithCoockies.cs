@@ -2,7 +2,7 @@ using System;
 using System.Net;
 using Abot.Core;
 using Abot.Poco;
-using Cellebrite.Logger;
+using Zalvetor.Logger;
 
 namespace WebEx.DataSource.WebCrawlerSource
 {
