@@ -123,9 +123,8 @@ namespace WebEx.DataSource.WebCrawlerSource
                 // the replacement so the quote is restored.
                 foreach (var linkSufix in HtmlTags.ToCharArray())
                 {
-                    // Suffixes build up, so the second pass appends both quotes, for example
-                    // "a.html\"'".
-                    relativeLink += linkSufix;
+                    // The previous pass's quote is dropped, so each pass tries one quote.
+                    relativeLink = relativeLink.TrimEnd(HtmlTags.ToCharArray()) + linkSufix;
 
                     if (string.IsNullOrEmpty(originalLink)) return pageContent;
 
