@@ -167,6 +167,9 @@ namespace WebCrawlerExample
 
         public List<IElement> Entities { get; } = new List<IElement>();
 
+        /// <summary>
+        /// This host does not watch the network.
+        /// </summary>
         public void SetCheckIsNetworkOnline(bool checkIsNetworkOnline)
         {
         }
@@ -216,7 +219,8 @@ namespace WebCrawlerExample
 
         public void OnUpdateProgress(ExtractionStatusType status, bool isCompleted, int completedPercent, double progress, WebCrawlerProgress crawlProgress)
         {
-            _output.WriteLine($"progress {progress:F0}%: {crawlProgress?.PagesCount} pages, {crawlProgress?.FilesCount} files, {crawlProgress?.TotalSize:F2} MB {crawlProgress?.Currently}");
+            _output.WriteLine(crawlProgress == null ? $"progress {progress:F0}%" :
+                $"progress {progress:F0}%: {crawlProgress.PagesCount} pages, {crawlProgress.FilesCount} files, {crawlProgress.TotalSize:F2} MB {crawlProgress.Currently}");
         }
 
         public void OnError(SdkException error)
