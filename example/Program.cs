@@ -63,7 +63,7 @@ namespace WebCrawlerExample
                 new Filter { WebCrawlerInfo = settings }, authResult, personId);
         }
 
-        public static WebCrawlerSettingsDto ParseSettings(string[] args, out string personId)
+        private static WebCrawlerSettingsDto ParseSettings(string[] args, out string personId)
         {
             personId = "person";
             var settings = new WebCrawlerSettingsDto
