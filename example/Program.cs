@@ -233,7 +233,10 @@ namespace WebCrawlerExample
             _output.WriteLine("extraction finished");
         }
 
-        private static string Label(EventDto page, string label)
+        /// <summary>
+        /// The text of the event's element with this label, such as "Index".
+        /// </summary>
+        public static string Label(EventDto page, string label)
         {
             return page.ExtraData.FirstOrDefault(element => element.Label == label)?.Text;
         }

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using WebEx.SDK.DTO;
 using WebEx.SDK.Enums;
+using WebCrawlerExample;
 using Xunit;
 
 namespace WebCrawler.Tests
@@ -31,10 +32,10 @@ namespace WebCrawler.Tests
 
                 Assert.Equal(new[] { "", "a.html", "b.html", "c.html" }.Select(path => site.Url + path).OrderBy(url => url), run.Pages.Select(page => page.Subject).OrderBy(url => url));
                 var home = run.Page(site.Url);
-                Assert.Equal("1", Run.Label(home, "Index"));
-                Assert.Equal(new[] { "1.1", "1.2" }, new[] { "a.html", "b.html" }.Select(path => Run.Label(run.Page(site.Url + path), "Index")).OrderBy(index => index));
-                Assert.Equal(Run.Label(run.Page(site.Url + "a.html"), "Index") + ".1", Run.Label(run.Page(site.Url + "c.html"), "Index"));
-                Assert.Equal("3", Run.Label(run.Page(site.Url + "c.html"), "DepthLevel"));
+                Assert.Equal("1", ServerProcessor.Label(home, "Index"));
+                Assert.Equal(new[] { "1.1", "1.2" }, new[] { "a.html", "b.html" }.Select(path => ServerProcessor.Label(run.Page(site.Url + path), "Index")).OrderBy(index => index));
+                Assert.Equal(ServerProcessor.Label(run.Page(site.Url + "a.html"), "Index") + ".1", ServerProcessor.Label(run.Page(site.Url + "c.html"), "Index"));
+                Assert.Equal("3", ServerProcessor.Label(run.Page(site.Url + "c.html"), "DepthLevel"));
                 Assert.Equal(new[] { site.Url + "a.html", site.Url + "b.html" }, home.ExtraData.Where(element => element.ContentType == ContentType.Link).Select(element => element.Text));
                 Assert.Contains(home.ExtraData, element => element.Text == "Welcome home A B");
                 Assert.Equal(new[] { site.Url, "app.js", "style.css" }, FileNames(home));

@@ -78,11 +78,6 @@ namespace WebCrawler.Tests
         {
             return Pages.Single(page => page.Subject == url);
         }
-
-        public static string Label(EventDto page, string label)
-        {
-            return page.ExtraData.First(element => element.Label == label).Text;
-        }
     }
 
     /// <summary>

@@ -18,8 +18,8 @@ namespace WebCrawler.Tests
             {
                 var run = Host.Extract(site.Url, "--types", "DeepCrawl,OfflineSite,Images", "--person", "someone");
 
-                var home = Run.Label(run.Page(site.Url), "OfflinePage");
-                var page = Run.Label(run.Page(site.Url + "a.html"), "OfflinePage");
+                var home = ServerProcessor.Label(run.Page(site.Url), "OfflinePage");
+                var page = ServerProcessor.Label(run.Page(site.Url + "a.html"), "OfflinePage");
                 Assert.StartsWith(Path.Combine(run.Folder, "someone"), home);
                 Assert.True(File.Exists(page));
                 var saved = File.ReadAllText(home);

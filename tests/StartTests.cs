@@ -8,6 +8,7 @@ using WebEx.DataSource.WebCrawlerSource;
 using WebEx.SDK.DTO;
 using WebEx.SDK.Enums;
 using WebEx.SDK.Interfaces;
+using WebCrawlerExample;
 using Xunit;
 
 namespace WebCrawler.Tests
@@ -61,10 +62,10 @@ namespace WebCrawler.Tests
                     "--snapshot", site.Url + "saved.html=" + screenshot, "--snapshot", site.Url + "elsewhere.html=" + screenshot);
 
                 Assert.Equal(2, run.Pages.Count);
-                Assert.Equal("1", Run.Label(run.Page(site.Url), "Index"));
+                Assert.Equal("1", ServerProcessor.Label(run.Page(site.Url), "Index"));
                 Assert.Contains(run.Page(site.Url).ExtraData, element => element.Text == "Saved home");
                 var page = run.Page(site.Url + "saved.html");
-                Assert.Equal("1.1", Run.Label(page, "Index"));
+                Assert.Equal("1.1", ServerProcessor.Label(page, "Index"));
                 Assert.Contains(page.ExtraData, element => element.Text == "Saved page");
                 var screenshots = run.Server.Entities.OfType<FileDto>().Where(file => file.ContentType == ElementContentType.WebFileScreenShot).ToList();
                 Assert.Equal(new[] { site.Url + "saved.html", site.Url + "elsewhere.html" }, screenshots.Select(file => file.Path));

@@ -89,7 +89,7 @@ namespace Abot.Poco
         /// <summary>
         /// The absolute links of the page's content.
         /// </summary>
-        public IEnumerable<Uri> ParsedLinks { get; set; } = Enumerable.Empty<Uri>();
+        public IEnumerable<Uri> ParsedLinks { get; set; }
 
         public HtmlDocument HtmlDocument { get; set; }
     }
