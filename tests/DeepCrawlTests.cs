@@ -46,11 +46,11 @@ namespace WebCrawler.Tests
         [Fact]
         public void ImagesAndLinkedFilesOnlyWhenAsked()
         {
-            using (var site = NewSite())
+            using (var site = NewSite("", Home.Replace("</body>", "<a href=\"report.pdf\">R</a></body>"), "report.pdf", "%PDF-1.4"))
             {
                 var run = Host.Extract(site.Url, "--types", "DeepCrawl,Images,RelatedLinks", "--depth", "1");
 
-                Assert.Equal(new[] { site.Url, "pic.png", "a.html", "b.html", "app.js", "style.css" }, FileNames(run.Page(site.Url)));
+                Assert.Equal(new[] { site.Url, "pic.png", "a.html", "b.html", "report.pdf", "app.js", "style.css" }, FileNames(run.Page(site.Url)));
             }
         }
 

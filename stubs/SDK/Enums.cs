@@ -67,7 +67,8 @@ namespace WebEx.SDK.Enums
         Image,
         Html,
         Video,
-        Text
+        Text,
+        Document
     }
 
     public enum EventType

@@ -18,7 +18,11 @@ namespace WebEx.DataSource.SdkCommon
             { ".bmp", FileTypes.Image }, { ".svg", FileTypes.Image }, { ".ico", FileTypes.Image }, { ".webp", FileTypes.Image },
             { ".html", FileTypes.Html }, { ".htm", FileTypes.Html },
             { ".mp4", FileTypes.Video }, { ".webm", FileTypes.Video }, { ".avi", FileTypes.Video }, { ".mov", FileTypes.Video },
-            { ".js", FileTypes.Text }, { ".css", FileTypes.Text }
+            { ".js", FileTypes.Text }, { ".css", FileTypes.Text },
+            { ".txt", FileTypes.Text }, { ".csv", FileTypes.Text }, { ".xml", FileTypes.Text }, { ".json", FileTypes.Text },
+            { ".pdf", FileTypes.Document }, { ".doc", FileTypes.Document }, { ".docx", FileTypes.Document }, { ".xls", FileTypes.Document },
+            { ".xlsx", FileTypes.Document }, { ".ppt", FileTypes.Document }, { ".pptx", FileTypes.Document }, { ".odt", FileTypes.Document },
+            { ".rtf", FileTypes.Document }
         };
 
         /// <summary>
