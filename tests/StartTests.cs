@@ -21,7 +21,7 @@ namespace WebCrawler.Tests
             var authenticator = Host.Container.GetExportedValue<ISdkAuthenticator>();
             var result = authenticator.Authenticate(null, new DeviceInfo(), null);
             var request = ((ISdkAuthenticatorProcessor)authenticator).SendRequest("urn", null, null);
-            request.Start();
+            Assert.Same(request, await Task.WhenAny(request, Task.Delay(TimeSpan.FromSeconds(10))));
             var response = await request;
 
             Assert.Equal(ErrorType.Success, result.Result);

@@ -28,11 +28,11 @@ namespace WebEx.DataSource.WebCrawlerAuth
         }
 
         /// <summary>
-        /// The task is created but not started here, so it completes only once a caller starts it.
+        /// The task is already completed, so a caller can await it at once.
         /// </summary>
         public Task<RequestResponse> SendRequest(string urn, IList<RequestParameter> parmeters, ILogger logger, MethodType method = MethodType.Get, object additionalInfo = null, CancellationToken cancellationToken = default)
         {
-            return new Task<RequestResponse>(() => new RequestResponse("", HttpStatusCode.OK));
+            return Task.FromResult(new RequestResponse("", HttpStatusCode.OK));
         }
 
         public AuthenticationType AuthenticationType { get; }
