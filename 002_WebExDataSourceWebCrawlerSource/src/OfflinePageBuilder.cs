@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -29,14 +30,14 @@ namespace WebEx.DataSource.WebCrawlerSource
         /// Maps each original page link to the file saved for it; the first path stored for a link
         /// is kept.
         /// </summary>
-        public Dictionary<string, string> WebPageFolders;
+        public ConcurrentDictionary<string, string> WebPageFolders;
 
         public OfflinePageBuilder(ISdkServerProcessor serverProcessor, WebEx.SDK.DTO.Filter filter, ILogger logger, string dataSourceId, string personId)
         {
             _personId = personId;
             _serverProcessor = serverProcessor;
             _logger = logger;
-            WebPageFolders = new Dictionary<string, string>();
+            WebPageFolders = new ConcurrentDictionary<string, string>();
             _webSiteFolder = CreateFolder(filter.WebCrawlerInfo.Url);
         }
 
@@ -57,7 +58,7 @@ namespace WebEx.DataSource.WebCrawlerSource
 
                 if (!WebPageFolders.ContainsKey(page.LinkPage))
                 {
-                    WebPageFolders.Add(page.LinkPage, webPagePath);
+                    WebPageFolders.TryAdd(page.LinkPage, webPagePath);
                 }
                 return pageFolder;
             }
@@ -257,7 +258,7 @@ namespace WebEx.DataSource.WebCrawlerSource
                 // it.
                 if (!WebPageFolders.ContainsKey(file.Link))
                 {
-                    WebPageFolders.Add(file.Link, path);
+                    WebPageFolders.TryAdd(file.Link, path);
                 }
 
                 File.WriteAllBytes(path, file.Content);

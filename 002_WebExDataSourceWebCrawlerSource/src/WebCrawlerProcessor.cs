@@ -135,11 +135,10 @@ namespace WebEx.DataSource.WebCrawlerSource
                     return;
                 if (pages.Any(x => x.LinkPage == page.LinkPage))
                     return;
-                // The counter is a plain int that is not updated atomically, so it only tracks
-                // callbacks that are in progress while StartToCrawl returns.
-                mapping++;
+                // Counts the callbacks in progress; pages are mapped from several threads at once.
+                Interlocked.Increment(ref mapping);
                 MapPage(page);
-                mapping--;
+                Interlocked.Decrement(ref mapping);
             };
             var status = _util.StartToCrawl(_cts);
             // Waits for in-flight mapping to finish, checking every 3 seconds, before reporting
@@ -155,20 +154,24 @@ namespace WebEx.DataSource.WebCrawlerSource
         {
             _logger.WriteInfo("Page have been added to Map list" + page.LinkPage);
             // Copies the list with ToList before the loop because matching snapshots are removed
-            // from the source list inside it.
-            foreach (var file in _filter.WebCrawlerInfo.Snapshots.Where(x => (x.Url == page.LinkPage && x.Type == ContentType.Bitmap)).ToList())
+            // from the source list inside it; the lock keeps pages mapped on other threads out of
+            // the list meanwhile.
+            lock (_filter.WebCrawlerInfo.Snapshots)
             {
-                page.Files.Add(new WebFile
+                foreach (var file in _filter.WebCrawlerInfo.Snapshots.Where(x => (x.Url == page.LinkPage && x.Type == ContentType.Bitmap)).ToList())
                 {
-                    Content = file.DataBytes,
-                    Name = file.Name,
-                    Description = file.Description,
-                    Link = file.Url,
-                    Extension = ".png",
-                    Type = FileTypes.Image,
-                    ContentType = ElementContentType.WebFileScreenShot
-                });
-                _filter.WebCrawlerInfo.Snapshots.Remove(file);
+                    page.Files.Add(new WebFile
+                    {
+                        Content = file.DataBytes,
+                        Name = file.Name,
+                        Description = file.Description,
+                        Link = file.Url,
+                        Extension = ".png",
+                        Type = FileTypes.Image,
+                        ContentType = ElementContentType.WebFileScreenShot
+                    });
+                    _filter.WebCrawlerInfo.Snapshots.Remove(file);
+                }
             }
 
             _handler.MapPage(page);

@@ -97,7 +97,8 @@ namespace WebEx.DataSource.WebCrawlerSource
 
         private Uri _uri;
 
-        private Uri _base;
+        [ThreadStatic]
+        private static Uri _base;
 
         private readonly CancellationTokenSource _crawlerCts;
 
@@ -123,10 +124,10 @@ namespace WebEx.DataSource.WebCrawlerSource
         private readonly TimeSpan _filesDowloadTimeOut;
 
         /// <summary>
-        /// Static, so the byte total is shared by every instance in the process. The constructor
-        /// sets it back to zero.
+        /// The byte total of this crawl's downloaded files, added to from parallel page
+        /// processing.
         /// </summary>
-        private static long _totalCrawlSize;
+        private long _totalCrawlSize;
 
         public Action<HttpWebRequest> OnRequest;
 
@@ -140,7 +141,7 @@ namespace WebEx.DataSource.WebCrawlerSource
 
         private readonly ConcurrentBag<CrawledPage> _crawledPagesLBag;
 
-        private readonly Dictionary<string, string> _pageIndexCacheByUri;
+        private readonly ConcurrentDictionary<string, string> _pageIndexCacheByUri;
 
         private readonly object _syncToken = new object();
 
@@ -167,7 +168,7 @@ namespace WebEx.DataSource.WebCrawlerSource
                 _cookieContainer = new CookieContainer();
                 CrawledPages = new ConcurrentBag<WebPage>();
                 _crawledPagesLBag = new ConcurrentBag<CrawledPage>();
-                _pageIndexCacheByUri = new Dictionary<string, string>();
+                _pageIndexCacheByUri = new ConcurrentDictionary<string, string>();
                 _contentExtractor = new WebContentExtractorJs(settings.UserCredentials);
                 UpdateConfigurations(settings);
                 InitCrawler(settings);
@@ -271,7 +272,7 @@ namespace WebEx.DataSource.WebCrawlerSource
                     _logger.WriteInfo("Crawl of page succeeded " + crawledPage.Uri.AbsoluteUri);
 
                     CrawledPages.Add(webPage);
-                    _pagesEnded++;
+                    Interlocked.Increment(ref _pagesEnded);
 
                     // Called for every processed page and must be set before crawling. A null
                     // handler throws inside the parallel loop.
@@ -515,7 +516,7 @@ namespace WebEx.DataSource.WebCrawlerSource
                 _logger.WriteInfo("Crawl of page failed!");
                 _serverProcessor.OnError(new SdkException(ErrorType.TECHNOLOGY_ERROR, SeverityType.Error, Resources.Error_CapturePageNull));
 
-                _pagesEnded++;
+                Interlocked.Increment(ref _pagesEnded);
 
                 return;
             }
@@ -526,7 +527,7 @@ namespace WebEx.DataSource.WebCrawlerSource
                 _logger.WriteInfo(message);
                 _serverProcessor.OnError(new SdkException(ErrorType.TECHNOLOGY_ERROR, SeverityType.Warning, message));
 
-                _pagesEnded++;
+                Interlocked.Increment(ref _pagesEnded);
 
                 return;
             }
@@ -571,7 +572,7 @@ namespace WebEx.DataSource.WebCrawlerSource
         {
             if (!_pageIndexCacheByUri.ContainsKey(page.LinkPage))
             {
-                _pageIndexCacheByUri.Add(page.LinkPage, page.Index);
+                _pageIndexCacheByUri.TryAdd(page.LinkPage, page.Index);
             }
             else
             {
@@ -668,7 +669,7 @@ namespace WebEx.DataSource.WebCrawlerSource
 
         private IEnumerable<WebFile> GetYoutubeWebFiles(HtmlDocument crawledPageHtmlDocument, string xPath, string attributeName)
         {
-            List<WebFile> webFilesList = new List<WebFile>();
+            var webFilesList = new ConcurrentBag<WebFile>();
             List<Uri> uriList = new List<Uri> { new Uri(_settings.Url) };
 
             uriList.AddRange(GetFileList(crawledPageHtmlDocument, xPath, attributeName));
@@ -768,7 +769,7 @@ namespace WebEx.DataSource.WebCrawlerSource
                                             : Path.GetExtension(downloadedFile.Name);
                     webFile.Type = webFile.Extension.GetFileTypes();
 
-                    _totalCrawlSize += webFile.Content.Length;
+                    Interlocked.Add(ref _totalCrawlSize, webFile.Content.Length);
 
                     if (IsMaxSizeCrawlReached())
                     {
@@ -824,7 +825,7 @@ namespace WebEx.DataSource.WebCrawlerSource
         private void crawler_ProcessPageCrawlStarting(object sender, PageCrawlStartingArgs e)
         {
             PageToCrawl pageToCrawl = e.PageToCrawl;
-            _pagesStarted++;
+            Interlocked.Increment(ref _pagesStarted);
             _logger.WriteInfo("About to crawl link " + pageToCrawl.Uri.AbsoluteUri + " which was found on page " + pageToCrawl.ParentUri?.AbsoluteUri + ".");
         }
 
