@@ -69,9 +69,9 @@ namespace WebCrawler.Tests
         [Fact]
         public void SizeLimitEndsWithMaxCrawlSizeReached()
         {
-            using (var site = new Site("", "<script src=\"big.js\"></script>", "big.js", new string('x', 1 << 20)))
+            using (var site = new Site("", "<script src=\"big.js\"></script><a href=\"a.html\">a</a><a href=\"A.html\">A</a>", "big.js", new string('x', 1 << 20), "a.html", "<p>a</p>"))
             {
-                var run = Host.Extract(site.Url, "--crawl-size", "1", "--depth", "1");
+                var run = Host.Extract(site.Url, "--crawl-size", "1", "--depth", "2");
 
                 Assert.Contains("Crawl finished with status: MaxCrawlSizeReached", run.Log.ToString());
             }

@@ -205,10 +205,10 @@ namespace WebEx.DataSource.WebCrawlerSource
 
             // Page events may still be running after Crawl returns. This waits until the queued
             // count matches the started count.
-            WaitTill(_crawledPagesLBag.Count);
+            WaitTill(() => _crawledPagesLBag.Count);
             StartToCrawlContent();
 
-            WaitTill(_pagesEnded);
+            WaitTill(() => _pagesEnded);
 
             // Reports MaxPagesReached only when the started count is exactly the configured limit.
             if (_pagesStarted == _settings.MaxPagesToCrawl)
@@ -225,16 +225,16 @@ namespace WebEx.DataSource.WebCrawlerSource
         }
 
         /// <summary>
-        /// Waits at most three rounds. Each round lasts 3000 ms times the gap between the two
-        /// counts: with 10 started and 8 available, the gap is 2 and a round waits 6 s. Crawler
-        /// cancellation ends the wait early by throwing.
+        /// Waits at most three rounds, reading both counts again before each. Each round lasts
+        /// 3000 ms times the gap between the two counts: with 10 started and 8 available, the gap
+        /// is 2 and a round waits 6 s. Cancellation ends the wait early.
         /// </summary>
-        private void WaitTill(int availablePages)
+        private void WaitTill(Func<int> availablePages)
         {
-            for (var i = 0; i < 3 && availablePages != _pagesStarted; i++)
+            for (var i = 0; i < 3 && availablePages() != _pagesStarted && !IsCanceled(); i++)
             {
-                _logger.WriteInfo($"WaitTill i = {i}, availablePages = {availablePages}, _pagesStarted = {_pagesStarted}");
-                Task.Delay(new TimeSpan(0, 0, 0, 0, 3000 * Math.Abs(availablePages - _pagesStarted)), _crawlerCt).Wait(_crawlerCt);
+                _logger.WriteInfo($"WaitTill i = {i}, availablePages = {availablePages()}, _pagesStarted = {_pagesStarted}");
+                _crawlerCt.WaitHandle.WaitOne(new TimeSpan(0, 0, 0, 0, 3000 * Math.Abs(availablePages() - _pagesStarted)));
             }
         }
 
@@ -885,7 +885,7 @@ namespace WebEx.DataSource.WebCrawlerSource
 
             public override int GetHashCode(CrawledPage obj)
             {
-                return obj.Uri.GetHashCode();
+                return StringComparer.CurrentCultureIgnoreCase.GetHashCode(obj.Uri.ToString());
             }
 
             #endregion
