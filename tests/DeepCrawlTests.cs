@@ -48,9 +48,18 @@ namespace WebCrawler.Tests
         {
             using (var site = NewSite("", Home.Replace("</body>", "<a href=\"report.pdf\">R</a></body>"), "report.pdf", "%PDF-1.4"))
             {
+                site.Intercept = context =>
+                {
+                    if (context.Request.Url.AbsolutePath == "/report.pdf")
+                    {
+                        context.Response.AddHeader("Content-Disposition", "attachment; filename=\"annual.pdf\"");
+                    }
+
+                    return false;
+                };
                 var run = Host.Extract(site.Url, "--types", "DeepCrawl,Images,RelatedLinks", "--depth", "1");
 
-                Assert.Equal(new[] { site.Url, "pic.png", "a.html", "b.html", "report.pdf", "app.js", "style.css" }, FileNames(run.Page(site.Url)));
+                Assert.Equal(new[] { site.Url, "pic.png", "a.html", "b.html", "annual.pdf", "app.js", "style.css" }, FileNames(run.Page(site.Url)));
             }
         }
 

@@ -385,9 +385,8 @@ namespace WebEx.DataSource.WebCrawlerSource
         }
 
 		/// <summary>
-		/// Uses the Content-Disposition header from the last "=?" onward, with "=?" added back in
-		/// front. When the header is missing, GetValues throws, the error is ignored, and the last
-		/// URL segment is used instead.
+		/// Uses the file name of the Content-Disposition header, unquoted and decoded. When the
+		/// header gives none, the last URL segment is used instead.
 		/// </summary>
 		private static string GetFileName(HttpResponseMessage httpResponse, Uri fileUrl)
 		{
@@ -395,11 +394,11 @@ namespace WebEx.DataSource.WebCrawlerSource
 
 			try
 			{
-                var contentDisposition = httpResponse.Content.Headers.GetValues("Content-Disposition").FirstOrDefault();
+                var contentDisposition = httpResponse.Content.Headers.ContentDisposition;
 
                 if (contentDisposition != null)
                 {
-                    fileName = "=?" + contentDisposition.Split(new[] { "=?" }, StringSplitOptions.RemoveEmptyEntries).Last();
+                    fileName = (contentDisposition.FileNameStar ?? contentDisposition.FileName)?.Trim('"');
                 }
 			}
 			catch (Exception)
