@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Text;
@@ -8,6 +9,7 @@ using WebEx.DataSource.WebCrawlerSource;
 using WebEx.SDK.DTO;
 using WebEx.SDK.Enums;
 using WebEx.SDK.Interfaces;
+using WebEx.SDK.ProviderSdk.DTO;
 using WebCrawlerExample;
 using Xunit;
 
@@ -75,6 +77,19 @@ namespace WebCrawler.Tests
                 VolumeController.waveOutGetVolume(IntPtr.Zero, out var volume);
                 Assert.Equal(0x12345678u, volume);
             }
+        }
+
+        [Fact]
+        public void SnapshotWithoutAddressIsMapped()
+        {
+            var run = new Run();
+            var snapshot = new SnapshotWrapperDto { Type = ContentType.HTML, DataBytes = Encoding.Unicode.GetBytes("<p>No address</p>") };
+            var settings = new WebCrawlerSettingsDto { Url = "http://localhost/", Cookies = new CookieCollection(), Snapshots = new List<SnapshotWrapperDto> { snapshot } };
+            var authenticator = Host.Container.GetExportedValue<ISdkAuthenticator>();
+
+            Host.NewProcessor().Start((ISdkAuthenticatorProcessor)authenticator, run.Server, new ConsoleLogger(), authenticator.DataSourceName, new Filter { WebCrawlerInfo = settings }, null, "person");
+
+            Assert.Contains(run.Pages.Single().ExtraData, element => element.Text == "No address");
         }
 
         [Fact]

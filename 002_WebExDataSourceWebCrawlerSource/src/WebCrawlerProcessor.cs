@@ -190,7 +190,7 @@ namespace WebEx.DataSource.WebCrawlerSource
 
             public override int GetHashCode(SnapshotWrapperDto obj)
             {
-                return obj.Url.GetHashCode() ^ obj.Type.GetHashCode();
+                return (obj.Url?.GetHashCode() ?? 0) ^ obj.Type.GetHashCode();
             }
         }
 
