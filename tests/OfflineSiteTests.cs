@@ -39,6 +39,9 @@ namespace WebCrawler.Tests
             Assert.Equal("<a href='../p/p.html'>", builder.ReplaceOriginalToRelativeLink("http://h/b.html", "../p/p.html", "<a href='http://h/b.html'>"));
             Assert.Equal("<a href=\"../p/p.html\"><a href=\"http://h/a/b.html\">",
                 builder.ReplaceOriginalToRelativeLink("http://h/a", "../p/p.html", "<a href=\"http://h/a\"><a href=\"http://h/a/b.html\">"));
+            Assert.Equal("<a href=\"../p/p.html\"><a href=\"../p/p.html\">", builder.ReplaceOriginalToRelativeLink("http://h/b.html", "../p/p.html", "<a href=\"/b.html\"><a href=\"/b.html\">"));
+            Assert.Equal("<a href=\"../p/p.html\"><a href=\"#s\">", builder.ReplaceOriginalToRelativeLink("http://h/b.html#s", "../p/p.html", "<a href=\"b.html#s\"><a href=\"#s\">"));
+            Assert.Equal("<a href=\"#s\"><a href=\"../p/p.html\">", builder.ReplaceOriginalToRelativeLink("http://h/#s", "../p/p.html", "<a href=\"#s\"><a href=\"/#s\">"));
         }
 
         [Fact]

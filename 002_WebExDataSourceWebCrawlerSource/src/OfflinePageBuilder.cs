@@ -138,11 +138,12 @@ namespace WebEx.DataSource.WebCrawlerSource
                     var replaceLinks = new List<string> { relLink.OriginalString };
                     try
                     {
-                        // Also matches the site-relative path without its leading slash and the
-                        // fragment; relative URIs throw here and only the original string is
-                        // tried.
+                        // Also matches the site-relative path without its leading slash, and the
+                        // fragment with that path ("/" for the root), as a fragment alone points
+                        // into the page that holds it. Relative URIs throw here and only the
+                        // original string is tried.
                         replaceLinks.Add(relLink.PathAndQuery.Remove(0, 1));
-                        replaceLinks.Add(relLink.Fragment);
+                        replaceLinks.Add(string.IsNullOrEmpty(relLink.Fragment) ? string.Empty : relLink.PathAndQuery.Substring(relLink.PathAndQuery.Length > 1 ? 1 : 0) + relLink.Fragment);
                     }
                     catch (Exception) { }
 
@@ -165,7 +166,7 @@ namespace WebEx.DataSource.WebCrawlerSource
             // the same text stay as they are.
             var tempReplace = pageContent.Replace(originalLink + linkSufix, relativeLink);
             var isReplace = tempReplace != pageContent;
-            // Strips the text between the opening quote and the first new link, such as a leftover
+            // Strips the text between the opening quote and each new link, such as a leftover
             // scheme and host.
             pageContent = RemovePrefixOf(tempReplace, relativeLink);
             return isReplace;
@@ -176,9 +177,13 @@ namespace WebEx.DataSource.WebCrawlerSource
             try
             {
                 var indexOfFile = offlinePage.IndexOf(prefixOf, StringComparison.Ordinal);
-                if (indexOfFile == -1) return offlinePage;
-                var firstTag = FindFirstTagIndex(offlinePage, indexOfFile);
-                return offlinePage.Remove(firstTag, indexOfFile - firstTag);
+                while (indexOfFile != -1)
+                {
+                    var firstTag = FindFirstTagIndex(offlinePage, indexOfFile);
+                    offlinePage = offlinePage.Remove(firstTag, indexOfFile - firstTag);
+                    indexOfFile = offlinePage.IndexOf(prefixOf, firstTag + prefixOf.Length, StringComparison.Ordinal);
+                }
+                return offlinePage;
             }
             catch (Exception ex)
             {
