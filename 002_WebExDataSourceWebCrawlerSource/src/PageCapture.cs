@@ -64,8 +64,8 @@ namespace WebEx.DataSource.WebCrawlerSource
 
                             _cef.LoadPageAsync(browser, url).Wait(CefGlobal.WaitTimeoutLoadMiliSeconds * 10); //wait for page to load
 
-                            // This delay is not awaited, so it adds no wait before the screenshot.
-                            Task.Delay(CefGlobal.LoadPageAsyncDelayMiliSeconds);
+                            // Lets the page settle before the screenshot.
+                            Task.Delay(CefGlobal.LoadPageAsyncDelayMiliSeconds).Wait();
                         }
 
                         // Returns null when no frame has been painted yet, and the method then
@@ -109,7 +109,11 @@ namespace WebEx.DataSource.WebCrawlerSource
         private byte[] ImageToByte(Image img)
         {
             ImageConverter converter = new ImageConverter();
-            return (byte[])converter.ConvertTo(img, typeof(byte[]));        
+            // The screenshot is released once it is converted.
+            using (img)
+            {
+                return (byte[])converter.ConvertTo(img, typeof(byte[]));
+            }
         }
     }
 }

@@ -94,6 +94,7 @@ namespace WebEx.DataSource.WebCrawlerSource
                 catch (Exception e)
                 {
                     _logger.WriteError(e);
+                    response?.Close();
                 }
             }
 
