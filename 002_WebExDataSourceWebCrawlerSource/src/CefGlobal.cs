@@ -20,8 +20,7 @@ namespace WebEx.DataSource.WebCrawlerSource
 
         public static double BytesToMb(long bytes)
         {
-            // 1.048576e+6 equals 1024 * 1024, so 2097152 bytes gives 2.0.
-            return bytes / 1.048576e+6; //1024 * 1024;
+            return bytes / (double)Mb;
         }
  
         public Task LoadPageAsync(IWebBrowser browser, string address = null)

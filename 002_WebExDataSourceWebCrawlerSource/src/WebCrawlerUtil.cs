@@ -416,9 +416,8 @@ namespace WebEx.DataSource.WebCrawlerSource
 
         private bool IsMaxSizeCrawlReached()
         {
-            // MaxCrawlSize is in megabytes. For example, 5 gives a limit of 5 × 1048576 = 5242880
-            // bytes.
-            return _totalCrawlSize >= _settings.MaxCrawlSize * 1048576L;
+            // MaxCrawlSize is in megabytes.
+            return _totalCrawlSize >= _settings.MaxCrawlSize * (long)CefGlobal.Mb;
         }
 
         private void UpdateConfigurations(WebCrawlerSettingsDto settings)
@@ -561,7 +560,7 @@ namespace WebEx.DataSource.WebCrawlerSource
                 _logger.WriteError($"page:{page.LinkPage}, parent: {page.ParentUri.AbsoluteUri}  Exception:{ex}");
             }
 
-            return "*";
+            return PageIndexHelper.NoIndex;
         }
 
         /// <summary>
