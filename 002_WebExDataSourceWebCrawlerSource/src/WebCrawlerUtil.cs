@@ -66,7 +66,7 @@ namespace WebEx.DataSource.WebCrawlerSource
         /// <summary>
         /// A link counts as a YouTube video only when its text contains this fragment.
         /// </summary>
-        private const string YouTubeVideoXPath = "watch?";
+        private const string YouTubeVideoLinkPart = "watch?";
 
         private const string DefaultRequestHeadersRefere = "Referer";
 
@@ -243,14 +243,14 @@ namespace WebEx.DataSource.WebCrawlerSource
 			_logger.WriteInfo("StartToCrawlContent");
             // The same URL can be queued more than once. Duplicates are removed by URI, ignoring
             // case.
-            List<CrawledPage> sortedDistinctList = _crawledPagesLBag.Distinct(new CrawledPageComparer()).ToList();
+            List<CrawledPage> distinctPages = _crawledPagesLBag.Distinct(new CrawledPageComparer()).ToList();
 
             // Depths run in ascending order and each depth finishes before the next starts. This
             // puts a parent's index in the cache before its children ask for it.
             for (int depth = 1; depth <= _settings.MaxDepthToCrawl; depth++)
             {
 				_logger.WriteInfo($"On depth {depth}");
-                Parallel.ForEach(sortedDistinctList.Where(x => x.CrawlDepth == depth), new ParallelOptions { MaxDegreeOfParallelism = MaxDegreeOfParallelismPageContentCrawl }, crawledPage =>
+                Parallel.ForEach(distinctPages.Where(x => x.CrawlDepth == depth), new ParallelOptions { MaxDegreeOfParallelism = MaxDegreeOfParallelismPageContentCrawl }, crawledPage =>
                 {
                     WebPage webPage = new WebPage();
                     _logger.WriteInfo("Crawl page content started " + crawledPage.Uri.AbsoluteUri);
@@ -605,7 +605,7 @@ namespace WebEx.DataSource.WebCrawlerSource
         {
             // Relative links on this page resolve against its <base href>, or against the start
             // URI when there is none.
-            _base = SetBaseUri(document);
+            _base = GetBaseUri(document);
             var fileLinks = new List<Uri>();
 
             if (_settings.Type.HasFlag(CrawlType.Images))
@@ -626,7 +626,7 @@ namespace WebEx.DataSource.WebCrawlerSource
             fileLinks.AddRange(GetFileList(document, XPathJs, AttributeSrc));
             fileLinks.AddRange(GetFileList(document, XPathLink, AttributeHref));
 
-            fileLinks = fileLinks.Where(RemoveHtmlPages).ToList();
+            fileLinks = fileLinks.Where(RemoveNonHttpLinks).ToList();
             // Matches against the full URI text, not just the file name.
             fileLinks = fileLinks.Where(x => _harmFileLinks.TrueForAll(harm => !Regex.IsMatch(x.ToString(), harm))).ToList();
 
@@ -653,7 +653,7 @@ namespace WebEx.DataSource.WebCrawlerSource
             return Path.GetExtension(uri.AbsolutePath).GetFileTypes() != FileTypes.Image;
         }
 
-        private bool RemoveHtmlPages(Uri x)
+        private bool RemoveNonHttpLinks(Uri x)
         {
             try
             {
@@ -674,7 +674,7 @@ namespace WebEx.DataSource.WebCrawlerSource
 
             // The start URL is always checked too, so a crawl that begins on a video page
             // downloads that video.
-            Parallel.ForEach(uriList.Where(x => x.ToString().Contains(YouTubeVideoXPath)).Distinct().ToList(), link =>
+            Parallel.ForEach(uriList.Where(x => x.ToString().Contains(YouTubeVideoLinkPart)).Distinct().ToList(), link =>
             {
                 try
                 {
@@ -715,7 +715,7 @@ namespace WebEx.DataSource.WebCrawlerSource
             return webFilesList;
         }
 
-        private Uri SetBaseUri(HtmlDocument crawledPageHtmlDocument)
+        private Uri GetBaseUri(HtmlDocument crawledPageHtmlDocument)
         {
             Uri uri = null;
 
@@ -794,11 +794,11 @@ namespace WebEx.DataSource.WebCrawlerSource
         {
             List<Uri> uriList = new List<Uri>();
 
-            HtmlNodeCollection imageList = crawledPageHtmlDocument?.DocumentNode?.SelectNodes(xPath);
+            HtmlNodeCollection nodeList = crawledPageHtmlDocument?.DocumentNode?.SelectNodes(xPath);
 
-            if (imageList != null)
+            if (nodeList != null)
             {
-                foreach (var file in imageList)
+                foreach (var file in nodeList)
                 {
                     try
                     {
