@@ -19,7 +19,7 @@ namespace WebEx.DataSource.WebCrawlerSource
         private readonly ILogger _logger;
         private readonly string _personId;
         private readonly string _webSiteFolder;
-        private const string HtmlTags = "\"\'";
+        private const string Quotes = "\"\'";
         private const string HtmlExtension = ".html";
         /// <summary>
         /// Paths this long or longer fall back to a hash-based file name.
@@ -122,28 +122,28 @@ namespace WebEx.DataSource.WebCrawlerSource
             {
                 // Tries each quote character in turn as the closing delimiter; the suffix stays on
                 // the replacement so the quote is restored.
-                foreach (var linkSufix in HtmlTags.ToCharArray())
+                foreach (var linkSufix in Quotes.ToCharArray())
                 {
                     // The previous pass's quote is dropped, so each pass tries one quote.
-                    relativeLink = relativeLink.TrimEnd(HtmlTags.ToCharArray()) + linkSufix;
+                    relativeLink = relativeLink.TrimEnd(Quotes.ToCharArray()) + linkSufix;
 
                     if (string.IsNullOrEmpty(originalLink)) return pageContent;
 
-                    if (!Uri.TryCreate(originalLink, UriKind.RelativeOrAbsolute, out Uri relLink))
+                    if (!Uri.TryCreate(originalLink, UriKind.RelativeOrAbsolute, out Uri originalUri))
                     {
                         if (!ReplaceString(originalLink, relativeLink, linkSufix.ToString(), ref pageContent)) { continue; }
                         return pageContent;
                     }
 
-                    var replaceLinks = new List<string> { relLink.OriginalString };
+                    var replaceLinks = new List<string> { originalUri.OriginalString };
                     try
                     {
                         // Also matches the site-relative path without its leading slash, and the
                         // fragment with that path ("/" for the root), as a fragment alone points
                         // into the page that holds it. Relative URIs throw here and only the
                         // original string is tried.
-                        replaceLinks.Add(relLink.PathAndQuery.Remove(0, 1));
-                        replaceLinks.Add(string.IsNullOrEmpty(relLink.Fragment) ? string.Empty : relLink.PathAndQuery.Substring(relLink.PathAndQuery.Length > 1 ? 1 : 0) + relLink.Fragment);
+                        replaceLinks.Add(originalUri.PathAndQuery.Remove(0, 1));
+                        replaceLinks.Add(string.IsNullOrEmpty(originalUri.Fragment) ? string.Empty : originalUri.PathAndQuery.Substring(originalUri.PathAndQuery.Length > 1 ? 1 : 0) + originalUri.Fragment);
                     }
                     catch (Exception) { }
 
@@ -179,9 +179,9 @@ namespace WebEx.DataSource.WebCrawlerSource
                 var indexOfFile = offlinePage.IndexOf(prefixOf, StringComparison.Ordinal);
                 while (indexOfFile != -1)
                 {
-                    var firstTag = FindFirstTagIndex(offlinePage, indexOfFile);
-                    offlinePage = offlinePage.Remove(firstTag, indexOfFile - firstTag);
-                    indexOfFile = offlinePage.IndexOf(prefixOf, firstTag + prefixOf.Length, StringComparison.Ordinal);
+                    var linkStart = FindLinkStartIndex(offlinePage, indexOfFile);
+                    offlinePage = offlinePage.Remove(linkStart, indexOfFile - linkStart);
+                    indexOfFile = offlinePage.IndexOf(prefixOf, linkStart + prefixOf.Length, StringComparison.Ordinal);
                 }
                 return offlinePage;
             }
@@ -192,12 +192,12 @@ namespace WebEx.DataSource.WebCrawlerSource
             }
         }
 
-        private static int FindFirstTagIndex(string offlinePage, int indexOfFile)
+        private static int FindLinkStartIndex(string offlinePage, int indexOfFile)
         {
             var index = 0;
             // Walks back from the match to the nearest quote; the result points just after that
             // quote.
-            while (!HtmlTags.Contains(offlinePage[indexOfFile - index].ToString()))
+            while (!Quotes.Contains(offlinePage[indexOfFile - index].ToString()))
             {
                 index++;
             }
