@@ -12,7 +12,7 @@ namespace WebEx.DataSource.WebCrawlerSource
     public class PageCapture
     {
         private readonly CefGlobal _cef;
-        private static readonly object Obj = new object();
+        private static readonly object SyncObj = new object();
 
         /// <summary>
         /// Cef can be initialized only once per process, so later instances reuse the first cache
@@ -42,7 +42,7 @@ namespace WebEx.DataSource.WebCrawlerSource
             
             // Serializes every capture across all instances; only one offscreen browser takes a
             // screenshot at a time.
-            lock (Obj)
+            lock (SyncObj)
             {
                 using (var requestContext = new RequestContext(requestContextSettings))
                 {

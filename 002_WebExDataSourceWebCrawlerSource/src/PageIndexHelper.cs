@@ -13,26 +13,26 @@ namespace WebEx.DataSource.WebCrawlerSource
         /// unindexed.
         /// </summary>
         public const string NoIndex = "*";
-        private static ConcurrentDictionary<string, int> _dictionary = new ConcurrentDictionary<string, int>();
+        private static ConcurrentDictionary<string, int> _childCountByIndex = new ConcurrentDictionary<string, int>();
         private static readonly object SyncObj = new object();
 
         public static void Init()
         {
             // Clears all indexes so a new crawl starts again from "1".
-            _dictionary = new ConcurrentDictionary<string, int>();
+            _childCountByIndex = new ConcurrentDictionary<string, int>();
         }
 
         internal static string GetIndex(string parentIndex, string info)
         {
             LoggerService.WriteDebug("GetIndex start, parentIndex: " + parentIndex + ", info: " + info + ", \r\ndictionary state:\r\n" +
-                                     string.Join("\r\n", _dictionary.Select(k => k.Key + " - " + k.Value)));
+                                     string.Join("\r\n", _childCountByIndex.Select(k => k.Key + " - " + k.Value)));
 
             if (string.IsNullOrEmpty(parentIndex))
             {
                 lock (SyncObj)
                 {
                     // Only the first root gets "1"; any later root request gets NoIndex.
-                    if (_dictionary.TryAdd("1", 0))
+                    if (_childCountByIndex.TryAdd("1", 0))
                     {
                         LoggerService.WriteInfo("Index Cache Added '1' to Page Index Dictionary, info: " + info);
                         return "1";
@@ -51,17 +51,17 @@ namespace WebEx.DataSource.WebCrawlerSource
 
             lock (SyncObj)
             {
-                if (!_dictionary.ContainsKey(parentIndex))
+                if (!_childCountByIndex.ContainsKey(parentIndex))
                 {
                     LoggerService.WriteError("Index Cache problem, parentIndex: " + parentIndex + " does not exist, info: " + info);
                     return GetNoIndex(parentIndex, info);
                 }
                 // The parent's counter holds how many children it has, so the third child of "1.2"
                 // gets "1.2.3".
-                _dictionary[parentIndex] += 1;
-                var newValue = $"{parentIndex}.{_dictionary[parentIndex]}";
+                _childCountByIndex[parentIndex] += 1;
+                var newValue = $"{parentIndex}.{_childCountByIndex[parentIndex]}";
                 // Each new index starts with zero children so it can become a parent.
-                if (_dictionary.TryAdd(newValue, 0))
+                if (_childCountByIndex.TryAdd(newValue, 0))
                 {
                     return newValue;
                 }
