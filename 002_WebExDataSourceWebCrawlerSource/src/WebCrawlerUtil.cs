@@ -372,15 +372,13 @@ namespace WebEx.DataSource.WebCrawlerSource
 
                 var content = await response.Content.ReadAsByteArrayAsync();
                 
-                var webFile = new WebFile
+                return new WebFile
                 {
                     Link = url.AbsoluteUri,
                     Content = content,
                     
                     Name = HttpUtility.UrlDecode(GetFileName(response, url))
                 };
-
-                return webFile;
             }
         }
 
@@ -694,7 +692,7 @@ namespace WebEx.DataSource.WebCrawlerSource
 
                     var webFile = DownloadAsyncFile(new Uri(svideoInfo.DownloadUrl), _filesDowloadTimeOut).Result;
 
-                    var webFileToAdd = new WebFile
+                    webFilesList.Add(new WebFile
                     {
                         Content = webFile.Content,
                         Status = webFile.Status,
@@ -702,9 +700,7 @@ namespace WebEx.DataSource.WebCrawlerSource
                         Link = link.ToString(),
                         Extension = svideoInfo.VideoExtension,
                         Type = FileTypes.Video
-                    };
-
-                    webFilesList.Add(webFileToAdd);
+                    });
                 }
                 catch (Exception ex)
                 {
