@@ -142,8 +142,9 @@ namespace WebEx.DataSource.WebCrawlerSource
                         // fragment with that path ("/" for the root), as a fragment alone points
                         // into the page that holds it. Relative URIs throw here and only the
                         // original string is tried.
-                        replaceLinks.Add(originalUri.PathAndQuery.Remove(0, 1));
-                        replaceLinks.Add(string.IsNullOrEmpty(originalUri.Fragment) ? string.Empty : originalUri.PathAndQuery.Substring(originalUri.PathAndQuery.Length > 1 ? 1 : 0) + originalUri.Fragment);
+                        var path = originalUri.PathAndQuery.Remove(0, 1);
+                        replaceLinks.Add(path);
+                        replaceLinks.Add(string.IsNullOrEmpty(originalUri.Fragment) ? string.Empty : (path.Length > 0 ? path : "/") + originalUri.Fragment);
                     }
                     catch (Exception) { }
 
